@@ -513,9 +513,8 @@ namespace Mimerex.ImportAD
       // The COM IADsLargeInteger object is read through late-bound HighPart and LowPart
       // properties.
       Int64 highPart = (Int32)adsLargeInteger.GetType().InvokeMember("HighPart", BindingFlags.GetProperty, null, adsLargeInteger, null);
-      Int64 lowPart = (Int32)adsLargeInteger.GetType().InvokeMember("LowPart", BindingFlags.GetProperty, null, adsLargeInteger, null);
-      // lowPart is a signed Int32 widened to Int64, so a low word with its top bit set is added as
-      // a negative number; for example high 1 and low -1 give 0x0FFFFFFFF, not 0x1FFFFFFFF.
+      Int64 lowPart = (UInt32)(Int32)adsLargeInteger.GetType().InvokeMember("LowPart", BindingFlags.GetProperty, null, adsLargeInteger, null);
+      // lowPart is the unsigned low word, so high 1 and low -1 give 0x1FFFFFFFF.
       return (highPart << 32) + lowPart;
     }
 

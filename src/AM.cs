@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MimerexDbVersion;
 
 namespace Mimerex.ImportAD
 {
@@ -184,7 +183,7 @@ order by Prio asc";
             // update property values
             Db.UpdateNodeProps(de, amUserId, onlyInsert || !wasNodeFoundByGuid, onlyInsert);
 
-            if (wasNodeFoundByGuid)
+            if (!wasNodeFoundByGuid)
             {
                 Db.UpdateNodeGUID(amUserId, de.Guid.ToString());
             }
@@ -253,7 +252,7 @@ order by Prio asc";
             // update property values
             Db.UpdateNodeProps(de, amComputerNodeId, onlyInsert || !wasNodeFoundByGuid, onlyInsert);
 
-            if (wasNodeFoundByGuid)
+            if (!wasNodeFoundByGuid)
             {
                 Db.UpdateNodeGUID(amComputerNodeId, adGuid);
             }
@@ -311,7 +310,7 @@ order by Prio asc";
                         cid = MapAdGuid2NodeId[de.Parent.Guid.ToString()];
                     }
                 }
-                amOuId = Db.CreateObject(Class.Folder, AD.ParamStringOrEmpty(de, "cn"), cid, adGuid);
+                amOuId = Db.CreateObject(Class.Folder, AD.ParamStringOrEmpty(de, "ou"), cid, adGuid);
             }
 
             // save info to dictionary for query children of this OU
@@ -322,7 +321,7 @@ order by Prio asc";
             // update property values
             Db.UpdateNodeProps(de, amOuId, onlyInsert || !wasNodeFoundByGuid, onlyInsert);
 
-            if (wasNodeFoundByGuid)
+            if (!wasNodeFoundByGuid)
             {
                 Db.UpdateNodeGUID(amOuId, adGuid);
             }

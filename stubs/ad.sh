@@ -150,6 +150,7 @@ userAccountControl: 4128
 dn: CN=Sales Leads,OU=Sales,$base
 objectClass: group
 member: CN=Bob Lead,OU=Sales,$base
+member: CN=Dave Boss,OU=IT,$base
 
 dn: CN=Sales Team,OU=Sales,$base
 objectClass: group

@@ -20,13 +20,11 @@ namespace System.DirectoryServices.ActiveDirectory
   {
     public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
     {
-      ContextType = contextType;
       Name = name;
       UserName = username;
       Password = password;
     }
 
-    public DirectoryContextType ContextType { get; }
     public string Name { get; }
     internal string UserName { get; }
     internal string Password { get; }

@@ -13,13 +13,6 @@ public class AdminTests
   private static string Counts(string db) => string.Join(",", new[] { "tblRole", "tblPerson", "tblRoleUser", "tblRoleRole", "tblNode" }
     .Select(t => Run.Scalar(db, "select count(*) from " + t)));
 
-  private static string NewDb(string sql)
-  {
-    string db = Run.NewDb();
-    Run.Execute(db, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")) + sql);
-    return db;
-  }
-
   [Fact]
   public void GroupBecomesRoleWithItsMembersAsPersons()
   {
@@ -55,7 +48,7 @@ public class AdminTests
   [Fact]
   public void ForeignSecurityPrincipalsResolveThroughTheConfiguredDomains()
   {
-    string db = NewDb(@"insert into tblForeignDomain values ('S-1-5-21-4444-5555-6666', 'LDAP://127.0.0.2/DC=other,DC=local', 1),
+    string db = Run.NewDb(@"insert into tblForeignDomain values ('S-1-5-21-4444-5555-6666', 'LDAP://127.0.0.2/DC=other,DC=local', 1),
       ('S-1-5-21-7-7-7', 'LDAP://127.0.0.2/DC=other,DC=local', 0);");
     var run = Run.ImportAs(Run.Importer, db, "-admin", "LDAP://localhost/CN=Partners,CN=Users,DC=corp,DC=local");
     Assert.Equal(0, run.Code);
@@ -70,7 +63,7 @@ public class AdminTests
   [Fact]
   public void ManagersAreSetAndCachedUpTheChain()
   {
-    string db = NewDb("update tblSetting set txtValue='1' where txtName='PersonManagers';");
+    string db = Run.NewDb("update tblSetting set txtValue='1' where txtName='PersonManagers';");
     Assert.Equal(0, Run.Import(db, "-admin", Run.SalesTeam).Code);
     Assert.Equal(new[] { "Ann Smith>Bob Lead:1", "Ann Smith>Dave Boss:2", "Bob Lead>Dave Boss:1" }, Run.Query(db,
       "select p.txtName || '>' || m.txtName || ':' || intLevel from tblPersonManager c join tblPerson p on p.lintNodeId=c.lintPersonId join tblPerson m on m.lintNodeId=c.lintManagerId order by 1")

@@ -69,8 +69,7 @@ public class AmTests
   [Fact]
   public void AnAdClassMissingFromTheMapIsRefused()
   {
-    string db = Run.NewDb();
-    Run.Execute(db, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")) + "delete from tblAdMap where txtAdClass='computer';");
+    string db = Run.NewDb("delete from tblAdMap where txtAdClass='computer';");
     var run = Run.Import(db, "-computers", Run.Domain);
     Assert.Equal(1, run.Code);
     Assert.Contains("AdMap: no key AD attribute for AdClass: computer", run.Output);

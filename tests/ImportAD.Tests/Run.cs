@@ -14,7 +14,14 @@ public static class Run
   public const string SalesTeam = "LDAP://localhost/CN=Sales Team,OU=Sales,DC=corp,DC=local";
   public const string ItStaff = "LDAP://localhost/CN=IT Staff,OU=IT,DC=corp,DC=local";
 
-  public static string NewDb() => Path.Combine(Path.GetTempPath(), $"importad-{Guid.NewGuid():N}.db");
+  /// <summary>A new database file name; with sql, the file is made from Schema.sql and then sql is run on it.</summary>
+  public static string NewDb(string sql = null)
+  {
+    string db = Path.Combine(Path.GetTempPath(), $"importad-{Guid.NewGuid():N}.db");
+    if (sql != null)
+      Execute(db, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")) + sql);
+    return db;
+  }
 
   /// <summary>ImportAD -db DB -u USER -p PASSWORD ARGS; the exit code and all it printed.</summary>
   public static (int Code, string Output) Import(string db, params string[] args) => ImportAs(Admin, db, args);

@@ -22,7 +22,7 @@ answers() { ldapsearch -x -H "ldap://$1" -s base -b '' >/dev/null 2>&1; }
 # serve DIR IP REALM NETBIOS SID: provisions once, then serves LDAP on IP.
 serve() {
   local d=$1 ip=$2
-  answers "$ip" && return 0
+  [ -f "$d/samba.pid" ] && kill -0 "$(cat "$d/samba.pid")" 2>/dev/null && return 0
   if [ ! -f "$d/private/sam.ldb" ]; then
     rm -rf "$d"; mkdir -p "$d"
     samba-tool domain provision --realm="$3" --domain="$4" --domain-sid="$5" --server-role=dc \

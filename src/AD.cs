@@ -146,17 +146,17 @@ namespace Mimerex.ImportAD
       // A server:port bind must go to that server; otherwise the DNS domain name is used as the
       // host.
       var hostname = de.HostnameWithPort == null ? dnsDomain : de.HostnameWithPort;
-      AdObject RootDSE = new AdObject(string.Format("LDAP://{0}/RootDSE", hostname), UserName, UserPswd);
+      using AdObject RootDSE = new AdObject(string.Format("LDAP://{0}/RootDSE", hostname), UserName, UserPswd);
       Log("Connected to RootDSE");
 
       string configurationNamingContext = RootDSE.Properties["configurationNamingContext"][0].ToString();
       Log("ConfigurationNamingContext={0}", new object[] { configurationNamingContext });
 
-      AdObject configurationEntry =
+      using AdObject configurationEntry =
         new AdObject(string.Format("LDAP://{0}/cn=Partitions,{1}", hostname, configurationNamingContext), UserName, UserPswd);
       Log("Connected to Partitions, starting DS...");
 
-      DirectorySearcher ds = new DirectorySearcher(configurationEntry);
+      using DirectorySearcher ds = new DirectorySearcher(configurationEntry);
       ds.SearchScope = SearchScope.OneLevel;
       ds.PropertiesToLoad.Add("netbiosname");
       // dnsDomain is inserted into the filter unescaped.
@@ -562,8 +562,14 @@ namespace Mimerex.ImportAD
       while (!de.Path.Substring(de.Path.LastIndexOf('/') + 1).ToLower().StartsWith("dc="))
       {
         level++;
-        de = de.Parent;
+        var parent = de.Parent;
+        // The caller's entry stays open; each parent opened here is disposed once passed.
+        if (level > 1)
+          de.Dispose();
+        de = parent;
       }
+      if (level > 0)
+        de.Dispose();
 
       return level;
     }
@@ -626,7 +632,8 @@ namespace Mimerex.ImportAD
       {
         ds.PageSize = 1000;
         Log("Starting directory searcher...");
-        foreach (SearchResult sr in ds.FindAll())
+        using var found = ds.FindAll();
+        foreach (SearchResult sr in found)
         {
           results.Add(sr.Path);
         }

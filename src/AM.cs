@@ -156,8 +156,10 @@ order by Prio asc";
             Log(string.Format("NodeId={0}", amUserId));
             var onlyInsert = amUserId == 0;
 
-            // A disabled account that has no matching node is not created, yet UpdateNodeProps
-            // below still runs with node ID 0.
+            // A disabled account that has no matching node is not created, and nothing is written.
+            if (onlyInsert && accountIsDisabled)
+                return;
+
             if (onlyInsert && !accountIsDisabled)
             {
                 Log(string.Format("Creating new user sAmAccountName: {0}", de.Path));
@@ -226,6 +228,9 @@ order by Prio asc";
 
             Log(string.Format("NodeId={0}", amComputerNodeId));
             var onlyInsert = amComputerNodeId == 0;
+
+            if (onlyInsert && accountIsDisabled)
+                return;
 
             if (onlyInsert && !accountIsDisabled)
             {

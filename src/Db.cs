@@ -125,8 +125,6 @@ namespace Mimerex.ImportAD
     /// </summary>
     public static void UpdateNodeProps(AdObject de, int nodeId, bool updateName, bool onlyInsert)
     {
-      if (nodeId == 0)
-        return;
       if (updateName)
         Execute("update tblNode set txtName=@name where intNodeId=@id", ("@name", AD.ParamStringOrEmpty(de, "name")), ("@id", nodeId));
       foreach (var row in Rows("select txtAdAttr, lintKindId, txtType from tblAdAttrMap where txtAdClass=@class", ("@class", de.SchemaClassName)))

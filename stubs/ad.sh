@@ -147,6 +147,11 @@ sAMAccountName: SRV1\$
 dNSHostName: srv1.corp.local
 userAccountControl: 4128
 
+dn: CN=OLD1,OU=IT,$base
+objectClass: computer
+sAMAccountName: OLD1\$
+userAccountControl: 4130
+
 dn: CN=Sales Leads,OU=Sales,$base
 objectClass: group
 member: CN=Bob Lead,OU=Sales,$base

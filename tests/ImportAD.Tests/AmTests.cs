@@ -27,6 +27,7 @@ public class AmTests
     Assert.True(DateTime.Parse(Property(db, "Ann Smith", 4)) > new DateTime(2020, 1, 1));
     Assert.Equal("111; 222", Property(db, "Ann Smith", 5));
     Assert.Null(Run.Scalar(db, "select intNodeId from tblNode where txtName='Eve Gone'"));
+    Assert.Equal(0L, Run.Scalar(db, "select count(*) from tblProperty where lintNodeId=0"));
 
     // Bob's node loses its GUID and a property changes: the next run finds it by key and mends both.
     object nodes = Run.Scalar(db, "select count(*) from tblNode");
@@ -45,6 +46,8 @@ public class AmTests
     Assert.Equal(5L, Run.Scalar(db, "select lintClassId from tblNode where txtName='PC1'"));
     Assert.Equal("srv1.corp.local", Property(db, "SRV1", 10));
     Assert.Null(Run.Scalar(db, "select intNodeId from tblNode where txtName='Ann Smith'"));
+    Assert.Null(Run.Scalar(db, "select intNodeId from tblNode where txtName='OLD1'"));
+    Assert.Equal(0L, Run.Scalar(db, "select count(*) from tblProperty where lintNodeId=0"));
   }
 
   [Fact]

@@ -266,9 +266,9 @@ order by Prio asc";
             {
                 Db.AddComputerToTmpTable(amComputerNodeId);
             }
-            // 6, 5 and -1 are ComputerSet, DesktopComputer and Computer. The node is queued only
-            // when one of these classes has mandatory properties and a node exists.
-            if (MandatoryProperties.ContainsKey(6) || MandatoryProperties.ContainsKey(5) || MandatoryProperties.ContainsKey(-1))
+            // The node is queued only when one of the computer classes has mandatory properties and
+            // a node exists.
+            if (MandatoryProperties.ContainsKey((int)Class.ComputerSet) || MandatoryProperties.ContainsKey((int)Class.DesktopComputer) || MandatoryProperties.ContainsKey((int)Class.Computer))
             {
                 if (amComputerNodeId != 0)
                 {
@@ -331,8 +331,8 @@ order by Prio asc";
                 Db.UpdateNodeGUID(amOuId, adGuid);
             }
 
-            // 30 is Class.Folder, the class used for OU nodes.
-            if (MandatoryProperties.ContainsKey(30))
+            // Class.Folder is the class used for OU nodes.
+            if (MandatoryProperties.ContainsKey((int)Class.Folder))
             {
                 NodesToRecalculateErrorState.Add(amOuId);
             }

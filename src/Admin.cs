@@ -75,7 +75,7 @@ namespace Mimerex.ImportAD
       }
 
       // set flag for updating error status for persons with required fields, but which are not member of any group 
-      if (AM.MandatoryProperties.ContainsKey(7))
+      if (AM.MandatoryProperties.ContainsKey((int)AM.Class.User))
       { 
         AM.NodesToRecalculateErrorState.Add(companyUserId);
       }

@@ -214,7 +214,7 @@ namespace Mimerex.ImportAD
 
     public static string GetFQDN(AdObject de)
     {
-      return GetFQDN((DirectoryEntry)de, false);
+      return GetFQDN(de, false);
     }
 
     #endregion

@@ -39,8 +39,8 @@ namespace Mimerex.ImportAD
         public const string ComputerAdClass = "computer";
         public static bool ImportEnabled => ImportUsers || ImportComputers || ImportOu;
 
-        private static int AdImportedFoderNodeId = 0;
-        public static int ParentNodeId { set => AdImportedFoderNodeId = value; }
+        private static int AdImportedFolderNodeId = 0;
+        public static int ParentNodeId { set => AdImportedFolderNodeId = value; }
 
         /// <summary>
         /// Maps an OU's directory GUID to the node created or found for it, so children processed
@@ -69,10 +69,10 @@ namespace Mimerex.ImportAD
         {
             // The ID is cached after the first positive result. A set value of 0 or less forces a
             // reload from the database.
-            if (AdImportedFoderNodeId > 0)
-                return AdImportedFoderNodeId;
-            AdImportedFoderNodeId = Db.GetAdImportFolderNodeId();
-            return AdImportedFoderNodeId;
+            if (AdImportedFolderNodeId > 0)
+                return AdImportedFolderNodeId;
+            AdImportedFolderNodeId = Db.GetAdImportFolderNodeId();
+            return AdImportedFolderNodeId;
         }
 
         public static string GetQuery(string adClass)

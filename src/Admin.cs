@@ -245,7 +245,7 @@ namespace Mimerex.ImportAD
       Db.SetRoleMemberUsers(roleId, companyUsers);
       // Memberships are written after all members are collected, so the role gets the full user
       // and group lists in one call each.
-      Db.SetRoleMemeberGroups(roleId, companyGroups);
+      Db.SetRoleMemberGroups(roleId, companyGroups);
 
       Log("------------ Return ---------------------");
     }

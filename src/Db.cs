@@ -235,7 +235,7 @@ select intRoleId from tblRole where txtSID=@sid", ("@sid", de.SID), ("@name", AD
       SetMembers("tblRoleUser", "lintNodeId", roleId, userIds);
     }
 
-    public static void SetRoleMemeberGroups(int roleId, List<int> roleIds)
+    public static void SetRoleMemberGroups(int roleId, List<int> roleIds)
     {
       SetMembers("tblRoleRole", "lintMemberRoleId", roleId, roleIds);
     }

@@ -336,32 +336,32 @@ namespace Mimerex.ImportAD
 
         private static string SidToString(object obj)
         {
-            Byte[] _sid;
-            string _fsid = "";
-            _sid = (Byte[])obj;
+            Byte[] octet;
+            string sid = "";
+            octet = (Byte[])obj;
             // Byte 0 is the revision, bytes 2 to 7 are the 48-bit big-endian identifier authority,
             // and byte 1 (the sub-authority count) is not read; the loop below relies on the array
             // length instead.
-            _fsid = "S-" + _sid[0].ToString();
-            long _i = 0;
-            for (int _j = 2; _j <= 7; _j++)
+            sid = "S-" + octet[0].ToString();
+            long value = 0;
+            for (int i = 2; i <= 7; i++)
             {
-                _i = _i * 256 + _sid[_j];
+                value = value * 256 + octet[i];
             }
-            _fsid = _fsid + "-" + _i.ToString();
-            for (int _j = 8; _j < _sid.Length; _j += 4)
+            sid = sid + "-" + value.ToString();
+            for (int i = 8; i < octet.Length; i += 4)
             {
                 //read 4 bytes into long
-                _i = 0;
+                value = 0;
                 // Each sub-authority is a 32-bit little-endian value, so bytes are read from
                 // highest to lowest offset. Bytes 01 02 00 00 give 513.
-                for (int _jj = 3; _jj >= 0; _jj--)
+                for (int j = 3; j >= 0; j--)
                 {
-                    _i = _i * 256 + _sid[_j + _jj];
+                    value = value * 256 + octet[i + j];
                 }
-                _fsid = _fsid + "-" + _i.ToString();
+                sid = sid + "-" + value.ToString();
             }
-            return _fsid;
+            return sid;
         }
 
         private static void Log(string text, params object[] args)

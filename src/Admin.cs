@@ -16,7 +16,7 @@ namespace Mimerex.ImportAD
     private static string StartingOuPath = "";
 
     // cache processed groups and users
-    //keys are ObjecSid
+    //keys are objectGUID for users and objectSid for groups
     private static Dictionary<string, int> ProcessedUsers = new Dictionary<string, int>();
     private static Dictionary<string, int> ProcessedGroups = new Dictionary<string, int>();
 
